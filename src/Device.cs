@@ -36,6 +36,15 @@ namespace StandalonePOS
 
          return deviceList;
       }
+
+      /// <summary>
+      /// True when this installation is licensed to run the application.
+      /// </summary>
+      public static bool MayExecuteApp( int pAppID )
+      {
+         return Registration.MayExecuteApp( pAppID );
+      }
+
       private static Device mapToClass(SdlPaymentDevices pDevice)
       {
          return new Device()

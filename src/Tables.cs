@@ -10,7 +10,7 @@ using SdlUtils.Structs;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlTypes;
-using Structs;
+using static StandalonePOS.Structs;
 using System.Threading;
 using StandalonePOS.RemoteReservations;
 
@@ -421,7 +421,7 @@ namespace StandalonePOS
             #region ReinstateClosedTable
 
         /// <summary>
-        /// Order matters here: the duplicate-name check, the NightsBridge refusal and the Guestbook
+        /// Order matters here: the duplicate-name check, the NightsBridge refusal and the Semper
         /// batch reversal all run before anything is changed locally, so a refusal leaves the
         /// closed tab exactly as it was. Result starts true with an empty message and is only set
         /// false by one of those exits or the invoice check below.
@@ -455,10 +455,10 @@ namespace StandalonePOS
                 return lResult;
             }
 
-            // The Guestbook batch is reversed with the remote system before the tab is reopened
+            // The Semper batch is reversed with the remote system before the tab is reopened
             // locally; if that call fails the method returns without touching the database, so the
             // tab stays closed.
-            if (lRemote.IsActive() && lRemote.SystemType == RemoteResTypeEnum.Guestbook && !lRemote.ReverseBatch(ref lPosTab))
+            if (lRemote.IsActive() && lRemote.SystemType == RemoteResTypeEnum.Semper && !lRemote.ReverseBatch(ref lPosTab))
             {
                 lResult.ResponseMessage = "Client could not connect to Remote System!";
                 lResult.Result = false;

@@ -1,6 +1,5 @@
 using System;
 using SdlUtils;
-using StandalonePOS.RemoteOrders;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;

@@ -1,4 +1,3 @@
-using StandalonePOS.Controllers;
 using SdlUtils;
 using SdlUtils.Enums;
 using SdlUtils.Structs;
