@@ -188,7 +188,7 @@ namespace StandalonePOS
                                                 rti.Name = db.SQLGetString(R, 11).Trim() + " " + db.SQLGetString(R, 12).Trim();
                                                 if (!string.IsNullOrEmpty(pCountProductsString))
                                                 {
-                                                    rti.ProductCount = db.SQLGetId(R, 17);
+                                                    rti.ProductCount = db.SQLGetId(R, 18);
                                                 }
 
                                                 ReserTags.Add(rti);

@@ -656,7 +656,7 @@ namespace StandalonePOS
                                     }
                                     else
                                     {
-                                        StockLoss.Save(Tran.TransactionID, Tran.ProductID, Tran.StorageAreaID, Tran.SalesDepartmentID, Tran.PosTabID, Tran.Quantity, edited);
+                                        StockLoss.Save(Tran.TransactionID, Tran.ProductID, Tran.StorageAreaID, Tran.SalesDepartmentID, Tran.PosTabID, OldVal - Tran.Quantity, edited);
                                     }
 
                                 }
