@@ -55,8 +55,9 @@ namespace StandalonePOS.Tests
             var declined = new SdhTransaction(TransactionTypes.Sale) { PosTabID = tab, Amount = 9m, PaymentDeviceID = device, PaymentTypeID = 2 };
             Assert.False(Transactions.SaveNewTransaction(ref declined, -1, -1, -1, 2, true, ann));
 
-            terminal.Dispose();
-            Run("UPDATE SdlPaymentDevices SET Port=$1", new CardTerminal().Port + 1);
+            var gone = new CardTerminal();
+            gone.Dispose();
+            Run("UPDATE SdlPaymentDevices SET Port=$1", gone.Port);
             Assert.False(Transactions.SaveNewTransaction(ref declined, -1, -1, -1, 2, true, ann));
             Assert.Equal(2, Live(tab).Count);
         }
