@@ -37,7 +37,7 @@ namespace StandalonePOS
                     // than throwing.
                     var transToPost = allTrans.FirstOrDefault( T => T.TransactionID == P_TransactionID );
 
-                    if (transToPost.TransactionID > 0 && transToPost.IsPOSPrinted
+                    if (transToPost?.TransactionID > 0 && transToPost.IsPOSPrinted
                         && IsCategoryPlateControlled( transToPost.CategoryID ) && !transToPost.HasBeenPlated)
                     {
                         transToPlate.Add(transToPost);

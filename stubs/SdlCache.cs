@@ -182,7 +182,7 @@ namespace SdlUtils
 
         public static List<SdhTerminal> Terminals
         {
-            get { return mTerminals ?? (mTerminals = SdhTerminals.LoadAll()); }
+            get { return mTerminals ?? SdhTerminals.LoadAll(); }
             set { mTerminals = value; }
         }
 

@@ -196,7 +196,7 @@ namespace StandalonePOS.Tests
             Assert.True(Tables.HasPlateControlItem(tab));
 
             var all = new List<int> { steak, soup, beer };
-            Assert.Equal("", PlateControl.PlateNow(new PlateControl { PosTabID = tab, TransactionsToPlate = all, AllTransactions = all }));
+            Assert.Equal("", PlateControl.PlateNow(new PlateControl { PosTabID = tab, TransactionsToPlate = all.Append(999).ToList(), AllTransactions = all }));
 
             Assert.Equal(new[] { steak }, Run("SELECT array_agg(TransactionID) FROM SdTransactions WHERE HasBeenPlated") as int[]);
             Assert.True(Tables.HasPlateControlItem(tab));
