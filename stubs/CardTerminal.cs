@@ -3,7 +3,6 @@
 // amount asked, plus a tip it was told to add, unless it was told to decline the next one. The
 // payment device row (SdlPaymentDevices) holds its host and port. PayBayInterface and
 // SuhPayBayInterface stand in for the maker's terminal clients.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Sockets;
@@ -20,12 +19,18 @@ namespace SdlUtils
 
         public void DeclineNext()
         {
-            lock (this) mDeclineNext = true;
+            lock (this)
+            {
+                mDeclineNext = true;
+            }
         }
 
         public void AddTipToNext(decimal pTip)
         {
-            lock (this) mTipNext = pTip;
+            lock (this)
+            {
+                mTipNext = pTip;
+            }
         }
 
         /// <summary>

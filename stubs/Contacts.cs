@@ -42,7 +42,6 @@ namespace SdlUtils
         public string EmailAddress { get; set; }
         public bool PersonalAuth { get; set; }
         public bool GuestConsent { get; set; }
-        public bool BlockFromPOS { get; set; }
 
         public static SdlContact getContact(int pContactID)
         {

@@ -18,8 +18,6 @@ namespace SdlUtils
         public string BuyerTPIN { get; set; }
         public int UserID { get; set; }
         public DateTime DateCreated { get; set; }
-        public bool IsCancelled { get; set; }
-        public string CancelReason { get; set; }
 
         public void AddTransactions(List<int> pTransactionIDs)
         {

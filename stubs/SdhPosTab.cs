@@ -24,7 +24,6 @@ namespace SdlUtils
         public int OnlineOrderID { get; set; }
         public int ExternalAccountID { get; set; }
         public int ExternalReservationID { get; set; }
-        public int CNOrigPosTabID { get; set; }
         public string BuyerAddress { get; set; }
         public string BuyerLPONumber { get; set; }
         public string BuyerRegName { get; set; }

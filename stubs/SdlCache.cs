@@ -22,8 +22,6 @@ namespace SdlUtils
         public bool ActiveOutsInPOS { get; set; }
         public string RemoteResHost { get; set; }
         public int RemoteResPort { get; set; }
-        public bool ESDActive { get; set; }
-        public int ESDDeviceID { get; set; }
 
         public RemoteResSettings POSRemoteRes
         {
@@ -91,7 +89,6 @@ namespace SdlUtils
         public int ExpenseTypeID { get; set; }
         public string Description { get; set; }
         public bool IsTaxable { get; set; }
-        public int Tax1ID { get; set; }
     }
 
     /// <summary>

@@ -47,7 +47,6 @@ namespace SdlUtils.Structs
 
     public class PredefinedTable
     {
-        public int PredefinedTableID { get; set; }
         public string Name { get; set; }
     }
 
