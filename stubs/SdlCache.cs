@@ -234,17 +234,30 @@ namespace SdlUtils
         /// </summary>
         public static decimal CalculateTax(decimal pAmount, int pTaxID)
         {
-            TaxInfo lTax = Taxes.FirstOrDefault(t => t.mTaxID == pTaxID);
-            decimal lPercentage = (decimal)lTax.mPercentage;
-            return Math.Round(pAmount * lPercentage / (100 + lPercentage), 2, MidpointRounding.AwayFromZero);
+            return includedTax(pAmount, tax(pTaxID));
         }
 
         public static decimal CalculateTax(out bool pIsLongStay, decimal pAmount, int pTaxID, int pProductID, DateTime pDate,
                                            ref string pTaxLabel, int pQuantity, bool pIsPackage, int pRateNameID)
         {
+            TaxInfo lTax = tax(pTaxID);
             pIsLongStay = false;
-            pTaxLabel = Taxes.FirstOrDefault(t => t.mTaxID == pTaxID).mLabel;
-            return CalculateTax(pAmount, pTaxID);
+            pTaxLabel = lTax.mLabel;
+            return includedTax(pAmount, lTax);
+        }
+
+        /// <summary>
+        /// The tax row; an empty one (0%) when there is none.
+        /// </summary>
+        private static TaxInfo tax(int pTaxID)
+        {
+            return Rows.LoadOne<TaxInfo>("SELECT * FROM SdlTaxes WHERE TaxID=$1", pTaxID);
+        }
+
+        private static decimal includedTax(decimal pAmount, TaxInfo pTax)
+        {
+            decimal lPercentage = (decimal)pTax.mPercentage;
+            return Math.Round(pAmount * lPercentage / (100 + lPercentage), 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
