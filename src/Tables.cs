@@ -207,8 +207,7 @@ namespace StandalonePOS
             #region ChangeCovers
 
         /// <summary>
-        /// lSuccess is never set, so this always returns false even when the covers were changed;
-        /// only the activity log shows that the update happened.
+        /// Returns true when the covers were changed; the change is also logged in the activity log.
         /// </summary>
         public static Boolean ChangeCovers(int pPosTabID, int pCovers, int pActiveUserID)
         {
@@ -223,6 +222,7 @@ namespace StandalonePOS
                     lDB.CreateCommand(lSql, null);
                     if (lDB.ExecuteNonQuery() > 0)
                     {
+                        lSuccess = true;
                         ActivityLog.AddPosActivity(" - Change Covers", pPosTabID, pActiveUserID);   
                     }
                 }

@@ -91,7 +91,7 @@ namespace StandalonePOS
             using (myDB = DatabaseHandler.GetDatabaseHandler())
             {
                 myDB.CreateCommand(sql);
-                myDB.AddParameter("@PosTabID", DbType.Int16, pPosTabID, ParameterDirection.Input);
+                myDB.AddParameter("@PosTabID", DbType.Int32, pPosTabID, ParameterDirection.Input);
 
                 // The reader walks three result sets in order: the tab's live items, then sums per
                 // reservation and account, then non-product sums per account. The NextResult calls
@@ -291,13 +291,12 @@ namespace StandalonePOS
                 //
                 if (!String.IsNullOrEmpty(Ref))
                 {
-                    // T.Amount is -pChange at this point, so this branch runs only when pChange is
-                    // negative, leaving ChangeFromDevice at zero. When pChange is positive, the
-                    // stored amount is flipped back to positive.
+                    // T.Amount already holds the payment as a negative amount, so pChange is never
+                    // below it and ChangeFromDevice stays at zero; the stored amount stays negative.
                     if (pChange < T.Amount)
                         ChangeFromDevice = ((pChange - T.Amount) * (-1));
                     else
-                        T.Amount = pChange;
+                        T.Amount = -Math.Abs(pChange);
 
                     T.CreditCardReference = Ref;
                 }

@@ -51,7 +51,8 @@ namespace StandalonePOS.Tests
             Assert.Equal(bob, Tables.Load(tab).UserID);
             Assert.False(Tables.ChangeStaff(null, "", ann));
 
-            Assert.False(Tables.ChangeCovers(tab, 6, ann));
+            Assert.True(Tables.ChangeCovers(tab, 6, ann));
+            Assert.False(Tables.ChangeCovers(-5, 6, ann));
             Assert.Equal(6, Tables.Load(tab).Covers);
         }
 

@@ -65,6 +65,7 @@ namespace StandalonePOS.Tests
         [Fact]
         public void GetTransactions_GivesLinesCommentsAndAllocations()
         {
+            int tab = Add("SdPosTabs", new { PosTabID = 40000, Name = "Big", UserID = ann, Covers = 2, DateCreated = DateTime.Now });
             int guest = Add("SdContacts", new { Firstname = "Gus", Lastname = "Moe" });
             int stay = Add("SdReservations", new { ContactID = guest });
             int acc = Add("SdAccounts", new { Name = "Bar Co" });
@@ -102,7 +103,8 @@ namespace StandalonePOS.Tests
             var card = new POSPaymentStruct { PosTabID = tab, PosTabUserID = ann, PaymentTypeID = 2, PaymentDeviceID = device, Tendered = 60m };
 
             Assert.True(Transactions.AddPOSPayment(card, ann).Result);
-            Assert.Equal("CT000001", Col<string>("CreditCardReference", Live(tab).Single()));
+            int paid = Live(tab).Single();
+            Assert.Equal(("CT000001", -60m), (Col<string>("CreditCardReference", paid), Col<decimal>("Amount", paid)));
 
             terminal.DeclineNext();
             var declined = Transactions.AddPOSPayment(card, ann);
