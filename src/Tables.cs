@@ -533,8 +533,8 @@ namespace StandalonePOS
                 }
 
                 // Without an invoice row SkipRest stays false and the tab is reopened here. When
-                // an invoice blocked it, SkipRest is true and Closed is left as loaded, so the
-                // Save below writes the tab back still closed.
+                // an invoice blocked it, Result is false and the tab is neither saved, logged nor
+                // its transactions changed.
                 if (!SkipRest)
                 {
                     lPosTab.Closed = false;
@@ -542,7 +542,7 @@ namespace StandalonePOS
                     lPosTab.Closed_Date = SqlDateTime.MinValue.Value; 
                 }
 
-                if (Convert.ToBoolean(lPosTab.Save()[0]))
+                if (lResult.Result && Convert.ToBoolean(lPosTab.Save()[0]))
                 {
                     ActivityLog.AddPosActivity(string.Concat("- re-instated"), lPosTab.PosTabID, pActiveUserID); 
 

@@ -92,11 +92,10 @@ namespace StandalonePOS
                 cont.PersonalAuth = cont.GuestConsent = pContact.PersonalAuth;
                 result = cont.Save(pActiveUserID);
 
-                if (posTab.OnlineOrderID <= 0)
+                if (result && posTab.OnlineOrderID <= 0)
                 {
                     posTab.ContactID = cont.ContactID;
-                    // The tab's save result overwrites the contact's save result, so the return
-                    // reflects the tab save.
+                    // Only a saved contact is linked; the return then reflects the tab save.
                     result = (bool)posTab.Save()[0];
                 }
             }

@@ -159,6 +159,9 @@ namespace StandalonePOS.Tests
             server.Dispose();
             Assert.False(remote.CanAccessServer());
             Assert.Null(remote.GetInHouseGuests<POSRemoteResInHouseGuests>());
+            tab.ExternalAccountID = 8;
+            Assert.False(remote.ReverseBatch(ref tab));
+            Assert.Equal(8, tab.ExternalAccountID);
         }
 
         [Fact]

@@ -183,6 +183,7 @@ namespace StandalonePOS.Tests
             Assert.False(result.Result);
             Assert.StartsWith("This table has been invoiced on invoice #", result.ResponseMessage);
             Assert.True(Tables.Load(tab).Closed);
+            Assert.Equal(0L, Run("SELECT COUNT(*) FROM SdActivityLog WHERE Description LIKE '%re-instated'"));
         }
 
         [Fact]

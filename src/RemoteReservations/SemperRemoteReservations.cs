@@ -94,8 +94,8 @@ namespace StandalonePOS.RemoteReservations
         public bool ReverseBatch(ref SdhPosTab pPosTab)
         {
             var ps = new PosSocketAPI();
-            // When the socket cannot be used, the remote call is skipped but the tab links are
-            // still cleared and true is returned.
+            // When the socket cannot be used, the batch is not reversed: the tab keeps its links
+            // and false is returned.
             if (ps.CanBeUsed)
             {
                 var returnString = string.Empty;
@@ -105,6 +105,10 @@ namespace StandalonePOS.RemoteReservations
                     returnString = "Client could not connect to Remote System!";
                     return false;
                 }
+            }
+            else
+            {
+                return false;
             }
             // -1 marks the tab as no longer linked to an outside account or reservation.
             pPosTab.ExternalAccountID = -1;
