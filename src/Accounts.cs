@@ -14,7 +14,7 @@ namespace StandalonePOS
       /// </summary>
       public static List<Account> GetAccounts( List<string> pSearchVals, int pAccTypeFilter, bool pStaffOnly )
       {
-         List<Account> accountsVar = new List<Account>();
+         List<Account> accountList = new List<Account>();
 
          try
          {
@@ -117,7 +117,7 @@ namespace StandalonePOS
                         loadedAccount.TotalAvail = 0;
                      }
 
-                     accountsVar.Add( loadedAccount );
+                     accountList.Add( loadedAccount );
                   }
                }
             }
@@ -127,7 +127,7 @@ namespace StandalonePOS
             throw new Exception( "Could not load Employee Accounts", ex );
          }
 
-         return accountsVar;
+         return accountList;
       }
 
       /// <summary>

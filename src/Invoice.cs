@@ -62,24 +62,24 @@ namespace StandalonePOS
             public int AlreadyLinkResID;
         }
         /// <summary>
-        /// Returns an empty list when pTag is zero or below; reversed transactions
+        /// Returns an empty list when pPosTabID is zero or below; reversed transactions
         /// (Cancel_TransactionID set) are always left out.
         /// </summary>
-        private static List<tranTag> getTranIDs(int pTag, bool ExludePrePaid)
+        private static List<tranTag> getTranIDs(int pPosTabID, bool pExcludePrePaid)
         {
             List<tranTag> P_TranIDs = new List<tranTag>();
 
             try
             {
-                if (pTag > 0)
+                if (pPosTabID > 0)
                 {
                     using (DatabaseInterface.IDatabase DB = DatabaseHandler.GetDatabaseHandler())
                     {
                         string sql = "SELECT TransactionID,Room_ProductID,ReservationID FROM SdTransactions" +
-                                     " WHERE PosTabID=" + pTag.ToString() +
+                                     " WHERE PosTabID=" + pPosTabID.ToString() +
                                      " AND Cancel_TransactionID IS NULL";
 
-                        if (ExludePrePaid)
+                        if (pExcludePrePaid)
                         {
                             sql += " AND IsPrePaid=" + DatabaseHandler.SQLBoolean( false );
                         }

@@ -20,12 +20,12 @@ namespace StandalonePOS
             Transaction T;
             DbDataReader DR;
             IDatabase myDB;
-            string strTransParentRelation;
+            string strAccountsTable;
             string[] TransComments;
 
             Trans = new List<Transaction>();
 
-            strTransParentRelation = SdlCache.GetSharedTableName("SdAccounts");
+            strAccountsTable = SdlCache.GetSharedTableName("SdAccounts");
 
             string sql = " SELECT Comments "
                         + " ,(SELECT ProductID FROM SdReservations (NOLOCK) WHERE ReservationId = Room_ProductID) AS ProductID "
@@ -60,7 +60,7 @@ namespace StandalonePOS
                      + " ,ReservationID "
                      + " ,SUM(UnitPrice) "
                      + " ,SUM(Amount) "
-                     + " ,(CASE WHEN SdTransactions.AccountID IS NOT NULL OR (((SELECT SdPosTabs.ExternalAccountID FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID) IS NOT NULL)) THEN (SELECT A.Name FROM " + strTransParentRelation + " A (NOLOCK) WHERE A.AccountID=SdTransactions.AccountID OR ((SELECT SdPosTabs.ExternalAccountID FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID) IS NOT NULL)) END) AS AccountName "
+                     + " ,(CASE WHEN SdTransactions.AccountID IS NOT NULL OR (((SELECT SdPosTabs.ExternalAccountID FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID) IS NOT NULL)) THEN (SELECT A.Name FROM " + strAccountsTable + " A (NOLOCK) WHERE A.AccountID=SdTransactions.AccountID OR ((SELECT SdPosTabs.ExternalAccountID FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID) IS NOT NULL)) END) AS AccountName "
                      + " ,(SELECT Name FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID)  AS PosTabName "
                      + " FROM SdTransactions (NOLOCK) "
                      + " WHERE (ReservationID IS NOT NULL OR ((SELECT SdPosTabs.ExternalReservationID FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID) IS NOT NULL)) AND PosTabID=@PosTabID AND IsTransferred=" + DatabaseHandler.SQLBoolean(false) + " AND Cancel_TransactionID IS NULL "
@@ -72,14 +72,14 @@ namespace StandalonePOS
                      + " ,ReservationID "
                      + " ,SUM(UnitPrice) "
                      + " ,SUM(Amount) "
-                     + " ,(CASE WHEN SdTransactions.AccountID IS NOT NULL THEN (SELECT A.Name FROM " + strTransParentRelation + " A (NOLOCK) WHERE A.AccountID=SdTransactions.AccountID) END) AS AccountName "
+                     + " ,(CASE WHEN SdTransactions.AccountID IS NOT NULL THEN (SELECT A.Name FROM " + strAccountsTable + " A (NOLOCK) WHERE A.AccountID=SdTransactions.AccountID) END) AS AccountName "
                      + " FROM SdTransactions (NOLOCK) "
                      + " WHERE ReservationID IS NOT NULL AND PosTabID=@PosTabID AND IsTransferred=" + DatabaseHandler.SQLBoolean(false) + " AND Cancel_TransactionID IS NULL "
                      + " GROUP BY ReservationID,AccountID";
             }
 
             // load non product transactions against an account
-            sql += " SELECT (SELECT A.Name FROM " + strTransParentRelation + " A (NOLOCK) WHERE A.AccountID=SdTransactions.AccountID) "
+            sql += " SELECT (SELECT A.Name FROM " + strAccountsTable + " A (NOLOCK) WHERE A.AccountID=SdTransactions.AccountID) "
                 + " ,SUM(UnitPrice) "
                 + " ,SUM(Amount) "
                 + " ,(SELECT Name FROM SdPosTabs WHERE SdPosTabs.PosTabID=@PosTabID)  AS PosTabName "
@@ -247,9 +247,9 @@ namespace StandalonePOS
         public static POSResponseStruct AddPOSPayment(POSPaymentStruct pPayment, int pActiveUserID)
         {
             POSResponseStruct response = new POSResponseStruct() { Result = true, ResponseMessage = "" };
-            // Despite its name, pChange is the net amount paid, tendered minus change; for
-            // example, tendered 100 with change 20 gives 80.
-            decimal pChange = (pPayment.Tendered - pPayment.Change);
+            // The net amount paid is tendered minus change; for example, tendered 100 with change
+            // 20 gives 80.
+            decimal amountPaid = (pPayment.Tendered - pPayment.Change);
             SdhTransaction T = new SdhTransaction();
             T.Initialise(TransactionTypes.Sale);
             T.Comments = SdlCache.GetPaymentTypeDescription(pPayment.PaymentTypeID);
@@ -257,8 +257,8 @@ namespace StandalonePOS
 
             // A payment is stored as a negative amount. Here 80 becomes -80, and a value already
             // at or below zero is kept as is.
-            if (pChange > 0) T.Amount = pChange * (-1);
-            else T.Amount = pChange;
+            if (amountPaid > 0) T.Amount = amountPaid * (-1);
+            else T.Amount = amountPaid;
 
             T.CashChangeAmount = pPayment.Change;
             T.PosTabID = pPayment.PosTabID;
@@ -284,19 +284,19 @@ namespace StandalonePOS
                 //
                 // - prepare a card reader for a purchase/card swipe
                 //
-                string Ref = PayBayInterface.StartTransaction(T.PaymentDeviceID, PayBayTransactionType.Purchase, pChange, pActiveUserID);
+                string Ref = PayBayInterface.StartTransaction(T.PaymentDeviceID, PayBayTransactionType.Purchase, amountPaid, pActiveUserID);
 
                 //
                 // - proceed with the payment ,card approved
                 //
                 if (!String.IsNullOrEmpty(Ref))
                 {
-                    // T.Amount already holds the payment as a negative amount, so pChange is never
+                    // T.Amount already holds the payment as a negative amount, so amountPaid is never
                     // below it and ChangeFromDevice stays at zero; the stored amount stays negative.
-                    if (pChange < T.Amount)
-                        ChangeFromDevice = ((pChange - T.Amount) * (-1));
+                    if (amountPaid < T.Amount)
+                        ChangeFromDevice = ((amountPaid - T.Amount) * (-1));
                     else
-                        T.Amount = -Math.Abs(pChange);
+                        T.Amount = -Math.Abs(amountPaid);
 
                     T.CreditCardReference = Ref;
                 }
@@ -780,7 +780,7 @@ namespace StandalonePOS
         /// <summary>
         /// Prepaid transactions are excluded so they are never sent to a room or an account.
         /// </summary>
-        private static List<tranTag> getTranIDs(int pTag,bool ExludePrePaid) /* 
+        private static List<tranTag> getTranIDs(int pPosTabID,bool pExcludePrePaid) /* 
                                                                               * - NB! exclude prepaid trans and never allocate them trans to accounts
                                                                               * _ cus if prepayment itself does not understand where it has come from - meaning it can neve be a room bill
                                                                               * - especially when payment was forwarded from multi res to single.Remember we use prepayment id sometimes to find out reservation information
@@ -790,13 +790,13 @@ namespace StandalonePOS
             List<tranTag> TranIDs = new List<tranTag>();
             try
             {
-                if (pTag > 0)
+                if (pPosTabID > 0)
                 {
-                    string sql = "SELECT TransactionID,Room_ProductID,ReservationID FROM SdTransactions WHERE PosTabID=" + pTag.ToString() + " AND Cancel_TransactionID IS NULL ";
+                    string sql = "SELECT TransactionID,Room_ProductID,ReservationID FROM SdTransactions WHERE PosTabID=" + pPosTabID.ToString() + " AND Cancel_TransactionID IS NULL ";
 
-                    // The filter on cancelled transactions applies whatever ExludePrePaid is set
+                    // The filter on cancelled transactions applies whatever pExcludePrePaid is set
                     // to.
-                    if(ExludePrePaid)
+                    if(pExcludePrePaid)
                         sql += " AND IsPrePaid=" + DatabaseHandler.SQLBoolean(false);
 
                     using (IDatabase myDB = DatabaseHandler.GetDatabaseHandler())
@@ -1000,7 +1000,7 @@ namespace StandalonePOS
             return R;
         }
 
-        private static void voidModifierTransactions(int pTranID, string pReason, ref List<SdhTransaction> pModefiers, int pActiveUserID,int pSupervisorUserID)
+        private static void voidModifierTransactions(int pTranID, string pReason, ref List<SdhTransaction> pModifiers, int pActiveUserID,int pSupervisorUserID)
         {
             try
             {
@@ -1020,7 +1020,7 @@ namespace StandalonePOS
                             SdhTransaction T=new SdhTransaction();
                             T = new SdhTransaction(TransactionTypes.Sale);
                             T.Load(TranID);
-                            pModefiers.Add(T);
+                            pModifiers.Add(T);
                             // The cancel is put under the supervisor when one is given, and
                             // otherwise under the active user.
                             T.CancelTransaction(pReason,pSupervisorUserID>0?pSupervisorUserID:pActiveUserID);
