@@ -64,7 +64,7 @@ namespace StandalonePOS
 
          // Save returns a list whose first item is the success flag; the cast throws if that shape
          // changes.
-         bool P_TabAlloc = (bool)((List<object>)P_Tab.Save())[0];
+         bool P_TabAlloc = (bool)P_Tab.Save()[0];
 
          if( P_TabAlloc )
          {

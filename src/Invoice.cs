@@ -90,9 +90,7 @@ namespace StandalonePOS
                         {
                             while (Reader.Read())
                             {
-                                tranTag temp;
-
-                                temp = new tranTag();
+                                tranTag temp = new tranTag();
                                 temp.TranID = DB.SQLGetId( Reader, 0 );
                                 // The column order is TransactionID, Room_ProductID,
                                 // ReservationID, which fixes which field each value lands in.

@@ -27,9 +27,9 @@ namespace StandalonePOS
          {
             List<Levy> levyList = new List<Levy>();
 
-            if ((SdlCache.Terminals.Count > 0))
+            if (SdlCache.Terminals.Count > 0)
             {
-               levyList = SdlCache.Levies.Where( L => L.mIsActive && !L.mAccomOnly ).ToList().Select( L => mapToClass( L ) ).ToList();
+               levyList = SdlCache.Levies.Where( L => L.mIsActive && !L.mAccomOnly ).Select( L => mapToClass( L ) ).ToList();
             }
 
             return levyList;

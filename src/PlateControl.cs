@@ -30,9 +30,8 @@ namespace StandalonePOS
                 List<SdhTransaction> allTrans = new SdhTransaction(TransactionTypes.Item).LoadTransactions(" WHERE SdTransactions.TransactionID IN (" +
                                                     string.Join(",", pPosPlateDetails.AllTransactions.Select(x => x.ToString()).ToArray()) + ")");
 
-                foreach (var itemToplate in pPosPlateDetails.TransactionsToPlate)
+                foreach (int P_TransactionID in pPosPlateDetails.TransactionsToPlate)
                 {
-                    int P_TransactionID = itemToplate;
                     // The result is read for TransactionID > 0, so an unknown ID is skipped rather
                     // than throwing.
                     var transToPost = allTrans.FirstOrDefault( T => T.TransactionID == P_TransactionID );

@@ -50,7 +50,7 @@ namespace StandalonePOS
 
             if (SdlCache.Products.Count > 0)
             {
-               productList = SdlCache.Products.OrderBy(a => a.Name).ToList().Where(P => P.IsActive).ToList().Select(U => mapToClass(U)).ToList();
+               productList = SdlCache.Products.OrderBy(a => a.Name).Where(P => P.IsActive).Select(U => mapToClass(U)).ToList();
             }
 
             return productList;

@@ -27,7 +27,7 @@ namespace StandalonePOS
 
             if (SdlCache.SubCategories.Count > 0)
             {
-               subCategoryList = SdlCache.SubCategories.OrderBy(a => a.Name).ToList().Where(U => U.IsActive).ToList().Select(U => mapToClass(U)).ToList();
+               subCategoryList = SdlCache.SubCategories.OrderBy(a => a.Name).Where(U => U.IsActive).Select(U => mapToClass(U)).ToList();
             }
 
             return subCategoryList;

@@ -544,7 +544,7 @@ namespace StandalonePOS
 
                 if (lResult.Result && Convert.ToBoolean(lPosTab.Save()[0]))
                 {
-                    ActivityLog.AddPosActivity(string.Concat("- re-instated"), lPosTab.PosTabID, pActiveUserID); 
+                    ActivityLog.AddPosActivity("- re-instated", lPosTab.PosTabID, pActiveUserID); 
 
                     //Mark all transactions on the table to be cash sales only, and prevent these
                     //from being attached to the monthend                     
@@ -617,7 +617,7 @@ namespace StandalonePOS
                             {
                                 // COUNT always returns one row, so this is true when any live
                                 // transaction exists.
-                                lHasTransactions = ((lDB.SQLGetId(lReader,0) > 0) ? true : false);
+                                lHasTransactions = (lDB.SQLGetId(lReader,0) > 0);
                             }
                         }
                     }

@@ -3,7 +3,6 @@ using SdlUtils;
 using DatabaseHandlers;
 using DatabaseHandlers.DatabaseInterface;
 using System.Data.Common;
-using StandalonePOS;
 
 
 namespace StandalonePOS

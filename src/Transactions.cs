@@ -350,7 +350,7 @@ namespace StandalonePOS
                 if (pTipUserID > 0)
                     G.Tip_UserID = pTipUserID;
                 else if (pTipAccountID > 0)
-                    G.Tip_AccountID =Convert.ToInt32(pTipAccountID);
+                    G.Tip_AccountID = pTipAccountID;
             }
             else
                 G.Tip_UserID = pPosTabUserID;
@@ -486,7 +486,7 @@ namespace StandalonePOS
                 // discount is saved without tax.
                 if (T.Amount != 0 && SdlCache.ExpenseTypes != null)
                 {
-                    foreach (SdlExpenseType ET in (from a in SdlCache.ExpenseTypes where ((SdlExpenseType)a).ExpenseTypeID == T.ExpenseTypeID select a).ToList())
+                    foreach (SdlExpenseType ET in (from a in SdlCache.ExpenseTypes where a.ExpenseTypeID == T.ExpenseTypeID select a).ToList())
                     {
                         List<TaxInfo> Txs = SdlCache.GetExpenseTaxInfos(T.ExpenseTypeID);
 
@@ -967,7 +967,7 @@ namespace StandalonePOS
                             List<SdhTransaction> TempMod = SdhTransaction.CancelModifierExpenseTransaction(T.Modifier_TransactionID, "Cancelled (Unprocessed)",pActiveUserID);
                             if (TempMod != null && TempMod.Count > 0)
                             {
-                                Modifiers.AddRange(TempMod.ToArray());
+                                Modifiers.AddRange(TempMod);
                             }
                         }
                         else
@@ -1017,8 +1017,7 @@ namespace StandalonePOS
                         while (dr.Read())
                         {
                             int TranID = myDB.SQLGetId(dr, 0);
-                            SdhTransaction T=new SdhTransaction();
-                            T = new SdhTransaction(TransactionTypes.Sale);
+                            SdhTransaction T = new SdhTransaction(TransactionTypes.Sale);
                             T.Load(TranID);
                             pModifiers.Add(T);
                             // The cancel is put under the supervisor when one is given, and
@@ -1158,7 +1157,7 @@ namespace StandalonePOS
                             List<SdhTransaction> TempMod = SdhTransaction.CancelModifierExpenseTransaction(tran.Modifier_TransactionID, "Cancelled (Unprocessed)",pActiveUserID);
                             if (TempMod != null && TempMod.Count > 0)
                             {
-                                Modifiers.AddRange(TempMod.ToArray());
+                                Modifiers.AddRange(TempMod);
                             }
                         }
                         else
